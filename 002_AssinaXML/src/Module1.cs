@@ -21,7 +21,7 @@ namespace AssinaXML
                 {
                     Console.WriteLine("Ajuda ");
                     Console.WriteLine("Sintaxe: ");
-                    Console.WriteLine("mMail <destinatário> <assunto> <corpo (txt)> <anexo> <CCo>");
+                    Console.WriteLine("AssinaXML <arquivo XML> <certificado>");
                     Microsoft.VisualBasic.CompilerServices.ProjectData.EndApp();
                 }
                 else
@@ -143,7 +143,7 @@ namespace AssinaXML
 
                 //Salvar Assinado em um arquivo XML
                 string conteudoXMLAssinado = doc.OuterXml;
-                string pastaDoXMLAssinado = Path.GetDirectoryName(arqXMLAssinar);
+                string pastaDoXMLAssinado = Path.GetDirectoryName(Path.GetFullPath(arqXMLAssinar));
                 string nomeDoXMLAssinado = Path.GetFileNameWithoutExtension(arqXMLAssinar);
 
                 // Output goes beside the input with "-sign.xml" appended to the base name, e.g.
@@ -175,7 +175,7 @@ namespace AssinaXML
             {
 
                 X509Certificate2 _Cert = new X509Certificate2();
-                X509Store store = new X509Store("MY", StoreLocation.CurrentUser);
+                X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 // OpenExistingOnly fails if the store does not exist, and the exception message is
                 // printed before returning null.
                 store.Open(OpenFlags.OpenExistingOnly);
