@@ -175,7 +175,7 @@ namespace mMail
                 try
                 {
                     var message = new System.Net.Mail.MailMessage();
-                    message.From = new System.Net.Mail.MailAddress(email);
+                    message.From = new System.Net.Mail.MailAddress(email, remetente);
 
                     foreach (string d in to.Split(','))
                         message.To.Add(new System.Net.Mail.MailAddress(d));
@@ -197,7 +197,7 @@ namespace mMail
                     cliente.Credentials = new System.Net.NetworkCredential(usuario, senha);
                     Console.WriteLine("Usuario: " + usuario + ", Senha: *****");
                     cliente.EnableSsl = cBln(Conversions.ToChar(ssl));
-                    Console.WriteLine("Enviando email para " + to + ". SSL: " + (Operators.CompareString(ssl, "1", false) == 0 ? "true" : "false"));
+                    Console.WriteLine("Enviando email para " + to + ". SSL: " + (cliente.EnableSsl ? "true" : "false"));
                     cliente.Send(message);
                     Console.WriteLine("Email enviado!!!");
                 }
