@@ -28,7 +28,7 @@ public sealed class Certificados : IDisposable
     public void Dispose() => Directory.Delete(Home, true);
 }
 
-public class AssinaXMLTests : IClassFixture<Certificados>
+public class AssinaXMLTests : IClassFixture<Certificados>, IDisposable
 {
     const string IdNFe = "NFe35261212345678000199550010000000011000000019";
     const string NFe = "<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe Id=\"" + IdNFe + "\" versao=\"4.00\"><ide><cUF>35</cUF></ide></infNFe></NFe>";
@@ -44,6 +44,8 @@ public class AssinaXMLTests : IClassFixture<Certificados>
         this.certificados = certificados;
         assinado = Path.Combine(pasta, "nota-sign.xml");
     }
+
+    public void Dispose() => Directory.Delete(pasta, true);
 
     // Signs nota.xml, given without a folder, from the temporary working folder.
     string Assina(string xml, string entrada, params string[] certificado)

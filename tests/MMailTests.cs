@@ -53,7 +53,7 @@ public sealed class ServidorSmtp : IDisposable
 }
 
 // mMail opens a form, so these need an X display (xvfb-run) and xdotool; they run one at a time.
-public class MMailTests : IClassFixture<ServidorSmtp>
+public class MMailTests : IClassFixture<ServidorSmtp>, IDisposable
 {
     readonly ServidorSmtp smtp;
     readonly string pasta = Programa.PastaTemporaria();
@@ -68,6 +68,8 @@ public class MMailTests : IClassFixture<ServidorSmtp>
         File.WriteAllText(Path.Combine(pasta, "a.txt"), "primeiro anexo");
         File.WriteAllText(Path.Combine(pasta, "b.txt"), "segundo anexo");
     }
+
+    public void Dispose() => Directory.Delete(pasta, true);
 
     void Configura(int porta, string senha, string ssl) =>
         File.WriteAllText(Path.Combine(pasta, "email.config"), "<Settings><SMTP>127.0.0.1</SMTP><Porta>" + porta + "</Porta><Remetente>Loja Teste</Remetente>"
