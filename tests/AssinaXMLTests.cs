@@ -104,11 +104,11 @@ public class AssinaXMLTests : IClassFixture<Certificados>, IDisposable
     }
 
     [Theory]
-    [InlineData("<NFe><ide /></NFe>", "EMPRESA TESTE")]
-    [InlineData(NFe, "OUTRA EMPRESA")]
-    public void RecusaSemTagOuSemCertificado(string xml, string certificado)
+    [InlineData("<NFe><ide /></NFe>", "EMPRESA TESTE", "A tag de assinatura infNFe não existe no XML. (Código do Erro: 4)")]
+    [InlineData(NFe, "OUTRA EMPRESA", "Object reference not set to an instance of an object")]
+    public void RecusaSemTagOuSemCertificadoEDizPorque(string xml, string certificado, string erro)
     {
-        Assert.DoesNotContain("-sign.xml", Assina(xml, "", certificado));
+        Assert.Equal(erro, Assina(xml, "", certificado).Trim());
         Assert.False(File.Exists(assinado));
     }
 

@@ -129,11 +129,13 @@ public class MMailTests : IClassFixture<ServidorSmtp>, IDisposable
         Assert.Equal(["a.txt", "b.txt"], mensagem.Attachments.Select(a => a.ContentDisposition.FileName));
     }
 
-    [Fact]
-    public void FalhaNoEnvioVaiParaMMailErr()
+    [Theory]
+    [InlineData("corpo.html")]
+    [InlineData("sem-corpo.html")]
+    public void FalhaNoEnvioOuNoCorpoVaiParaMMailErr(string corpo)
     {
         Configura(ServidorSmtp.PortaLivre(), "segredo", "0");
-        Assert.DoesNotContain("Email enviado!!!", Envia("um@exemplo.com", "assunto", "corpo.html"));
+        Assert.DoesNotContain("Email enviado!!!", Envia("um@exemplo.com", "assunto", corpo));
         Assert.StartsWith("Erro: ", File.ReadAllText(erro));
     }
 

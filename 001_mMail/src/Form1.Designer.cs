@@ -169,11 +169,12 @@ namespace mMail
                 }
                 string strBody = "";
 
-                var objFile = new StreamReader(body);
-                strBody = objFile.ReadToEnd();
-
                 try
                 {
+                    var objFile = new StreamReader(body);
+                    strBody = objFile.ReadToEnd();
+                    objFile.Close();
+
                     var message = new System.Net.Mail.MailMessage();
                     message.From = new System.Net.Mail.MailAddress(email, remetente);
 

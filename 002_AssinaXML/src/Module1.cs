@@ -160,8 +160,8 @@ namespace AssinaXML
             }
             catch (Exception ex)
             {
-                // Any failure, including a null certificate, yields false with no message printed,
-                // so the caller sees only the missing output path.
+                // Any failure, including a null certificate, prints its message and yields false.
+                Console.WriteLine(ex.Message);
                 functionReturnValue = false;
             }
 
