@@ -1,3 +1,5 @@
+using System.Formats.Asn1;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Xml;
@@ -14,7 +16,11 @@ public sealed class Certificados : IDisposable
     public Certificados()
     {
         Openssl("req", "-x509", "-newkey", "rsa:2048", "-nodes", "-keyout", "ac.key", "-out", "ac.pem", "-days", "2", "-subj", "/CN=AC TESTE");
-        Openssl("req", "-newkey", "rsa:2048", "-nodes", "-keyout", "certificado.key", "-out", "certificado.csr", "-subj", "/CN=EMPRESA TESTE LTDA:12345678000199");
+        // Mono leaves a certificate of its store without its private key when the key's private exponent or
+        // CRT values are a byte shorter than usual (a few keys in a hundred), so such a key is made again.
+        do Openssl("genrsa", "-out", "certificado.key", "2048");
+        while (!ChaveCompleta(Path.Combine(Home, "certificado.key")));
+        Openssl("req", "-new", "-key", "certificado.key", "-out", "certificado.csr", "-subj", "/CN=EMPRESA TESTE LTDA:12345678000199");
         Openssl("x509", "-req", "-in", "certificado.csr", "-CA", "ac.pem", "-CAkey", "ac.key", "-CAcreateserial", "-out", "certificado.pem", "-days", "2");
         Openssl("pkcs12", "-export", "-in", "certificado.pem", "-inkey", "certificado.key", "-out", "certificado.pfx", "-passout", "pass:SENHA",
             "-certpbe", "PBE-SHA1-3DES", "-keypbe", "PBE-SHA1-3DES", "-macalg", "sha1");
@@ -24,6 +30,17 @@ public sealed class Certificados : IDisposable
     }
 
     void Openssl(params string[] args) => Programa.Executa("openssl", Home, Home, "", args);
+
+    static bool ChaveCompleta(string arquivo)
+    {
+        using var rsa = RSA.Create();
+        rsa.ImportFromPem(File.ReadAllText(arquivo));
+        AsnReader valores = new AsnReader(rsa.ExportRSAPrivateKey(), AsnEncodingRules.DER).ReadSequence();
+        valores.ReadInteger();
+        // modulus, public exponent, private exponent, P, Q, DP, DQ, InverseQ
+        int[] bytes = [.. Enumerable.Range(0, 8).Select(_ => valores.ReadInteger().GetByteCount(true))];
+        return bytes[2] == bytes[0] && bytes[3..].All(n => n == bytes[0] / 2);
+    }
 
     public void Dispose() => Directory.Delete(Home, true);
 }
