@@ -83,7 +83,6 @@ namespace AssinaXML
                 }
 
                 System.Xml.XmlNodeList nodelist = XmlDoc.GetElementsByTagName(RootTag);
-                System.Xml.XmlNode nodeSelected = null;
 
                 foreach (System.Xml.XmlNode nodes in nodelist)
                 {
@@ -174,19 +173,18 @@ namespace AssinaXML
             try
             {
 
-                X509Certificate2 _Cert = new X509Certificate2();
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
                 // OpenExistingOnly fails if the store does not exist, and the exception message is
                 // printed before returning null.
                 store.Open(OpenFlags.OpenExistingOnly);
-                X509Certificate2Collection collection = new X509Certificate2Collection();
+                X509Certificate2Collection collection;
                 if (_CertName != null)
-                    collection = (X509Certificate2Collection)store.Certificates.Find(X509FindType.FindBySubjectName, _CertName, true);
+                    collection = store.Certificates.Find(X509FindType.FindBySubjectName, _CertName, true);
                 else
                 {
                     // Opens a selection dialog, which needs the STA thread set on Main; cancelling
                     // yields an empty collection and so a null result.
-                    collection = (X509Certificate2Collection)X509Certificate2UI.SelectFromCollection(store.Certificates, "Certificado(s) Digital(is) disponível(is)", "Selecione o certificado digital para uso no aplicativo", X509SelectionFlag.SingleSelection);
+                    collection = X509Certificate2UI.SelectFromCollection(store.Certificates, "Certificado(s) Digital(is) disponível(is)", "Selecione o certificado digital para uso no aplicativo", X509SelectionFlag.SingleSelection);
                 }
 
                 if (collection.Count > 0)
