@@ -40,8 +40,6 @@ namespace AssinaXML
         static public bool AssinaXML(string arqXMLAssinar, X509Certificate2 MY_X509CRT)
         {
 
-            bool functionReturnValue;
-
             string RootTag = "NFe", suri = "infNFe", _xmlStr;
 
             System.Xml.XmlDocument XmlDoc = new System.Xml.XmlDocument();
@@ -133,15 +131,8 @@ namespace AssinaXML
                     }
                 }
 
-                //Carregar Assinado em um XMLDocument
-                System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-                doc.PreserveWhitespace = false;
-                // The new document is discarded; doc becomes the same instance as XmlDoc, so its
-                // PreserveWhitespace setting has no effect.
-                doc = XmlDoc;
-
                 //Salvar Assinado em um arquivo XML
-                string conteudoXMLAssinado = doc.OuterXml;
+                string conteudoXMLAssinado = XmlDoc.OuterXml;
                 string pastaDoXMLAssinado = Path.GetDirectoryName(Path.GetFullPath(arqXMLAssinar));
                 string nomeDoXMLAssinado = Path.GetFileNameWithoutExtension(arqXMLAssinar);
 
@@ -154,17 +145,15 @@ namespace AssinaXML
 
                 Console.WriteLine(pastaDoXMLAssinado + "/" + nomeDoXMLAssinado + "-sign.xml");
 
-                functionReturnValue = true;
+                return true;
 
             }
             catch (Exception ex)
             {
                 // Any failure, including a null certificate, prints its message and yields false.
                 Console.WriteLine(ex.Message);
-                functionReturnValue = false;
+                return false;
             }
-
-            return functionReturnValue;
         }
 
         static public X509Certificate2 GetCertificate(string _CertName)
