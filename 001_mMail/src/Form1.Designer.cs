@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.Drawing;
@@ -19,31 +18,9 @@ namespace mMail
         public Form1() : base()
         {
             Load += Page_Load;
-            __ENCAddToList(this);
 
             // This call is required by the Windows Form Designer.
             InitializeComponent();
-        }
-        static List<WeakReference> __ENCList = new List<WeakReference>();
-        [DebuggerNonUserCode()]
-        private static void __ENCAddToList(object value)
-        {
-            lock (__ENCList) {
-                if (__ENCList.Count == __ENCList.Capacity) {
-                    int i = 0;
-                    for (int j = 0; j < __ENCList.Count; j++) {
-                        var s = (WeakReference)__ENCList [j];
-                        if (s.IsAlive) {
-                            if (j != i)
-                                __ENCList [i] = __ENCList [j];
-                            i += 1;
-                        }
-                    }
-                    __ENCList.RemoveRange(i, __ENCList.Count - i);
-                    __ENCList.Capacity = __ENCList.Count;
-                }
-                __ENCList.Add(new WeakReference(RuntimeHelpers.GetObjectValue(value)));
-            }
         }
 
         // The main entry point for the application.
